@@ -29,8 +29,14 @@ namespace GallantExample
                 Console.WriteLine(method.DeclaringType.Name + "." + method.Name + ": " + info.Prefixes.Count +
                     " prefix(es), " + info.Postfixes.Count + " postfix(es) by " + string.Join(", ", info.Owners));
             }
-            var albedo = Traverse.Create(typeof(GallantKnightBlade)).Field<Texture2D>("albedo").Value;
-            Console.WriteLine("Blade albedo: " + albedo.name + " " + albedo.width + "x" + albedo.height);
+            foreach (var field in new[] { "albedo", "surface", "normals" })
+            {
+                var texture = Traverse.Create(typeof(GallantKnightBlade)).Field<Texture2D>(field).Value;
+                Console.WriteLine("Blade " + field + ": " + texture.name + " " + texture.width + "x" + texture.height + (texture.linear ? " linear" : " sRGB"));
+            }
+            var set = Traverse.Create(typeof(GallantKnightSet));
+            Console.WriteLine("Set finishes: " + string.Join(", ", new[] { "armorFinish", "helmetFinish", "shieldFinish" }.Select(f =>
+                set.Field(f).Field<string>("MaterialName").Value + " normal " + set.Field(f).Field<Texture2D>("Normal").Value.name)));
             Console.WriteLine("Weapon designs: " + Traverse.Create(typeof(GallantKnightWeapons)).Field("Designs").Property("Count").GetValue());
             foreach (var file in Directory.GetFiles(config).OrderBy(f => f))
                 Console.WriteLine(Path.GetFileName(file) + ": " + Setting(file));
@@ -131,7 +137,7 @@ namespace GallantExample
             var skill = new GameObject("FireReload").AddComponent<PistolSkill>();
             skill.ItemID = World.PistolSkillId;
             world.Host.LeftHandWeapon = World.Spawn<Weapon>(2000010);
-            Console.WriteLine("Rejected: cast with an Iron Sword in the left hand: " + Cast(skill) + ", skill " + world.Host.LastUsedSkill?.ItemID);
+            Console.WriteLine("Rejected: with an Iron Sword in the left hand the game's own cast runs: " + Cast(skill) + ", skill " + world.Host.LastUsedSkill?.ItemID);
             world.Host.LeftHandWeapon = pistol;
             for (int shot = 1; shot <= 6; shot++)
             {

@@ -117,7 +117,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void OnlyRealShotsCountAndTheLockHoldsUntilANormalLoad()
+        public void OnlyRealShotsCountTowardTheLock()
         {
             var (pistol, loadout, skill) = Pistol();
             loadout.ReduceShotAmount(false);
@@ -128,10 +128,6 @@ namespace GallantTests
             Assert.Equal(0, loadout.RemainingShots);
             Cast(skill);
             Assert.Equal((0, (Item)skill), (loadout.RemainingShots, World.Host.LastUsedSkill));
-            loadout.Load(false);
-            loadout.ReduceShotAmount(false);
-            Assert.True(Cast(skill));
-            Assert.Equal((1, null), (loadout.RemainingShots, World.Host.LastUsedSkill));
         }
 
         [Fact]

@@ -139,6 +139,8 @@ namespace GallantExample
             world.Host.LeftHandWeapon = World.Spawn<Weapon>(2000010);
             Console.WriteLine("Rejected: with an Iron Sword in the left hand the game's own cast runs: " + Cast(skill) + ", skill " + world.Host.LastUsedSkill?.ItemID);
             world.Host.LeftHandWeapon = pistol;
+            world.Host.LastUsedSkill = null;
+            Console.WriteLine("Loaded pistol: cast " + Cast(skill) + ", skill " + world.Host.LastUsedSkill?.ItemID + " (normal cast fires it)");
             for (int shot = 1; shot <= 6; shot++)
             {
                 loadout.ReduceShotAmount(false);

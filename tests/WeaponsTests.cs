@@ -101,6 +101,8 @@ namespace GallantTests
         public void Job12_ThePistolReloadsInstantlyUntilSixShotsThenNeedsANormalLoad()
         {
             var (pistol, loadout, skill) = Pistol();
+            Assert.True(Cast(skill));
+            Assert.Equal((1, (Item)skill), (loadout.RemainingShots, World.Host.LastUsedSkill));
             for (int shot = 0; shot < 5; shot++)
             {
                 loadout.ReduceShotAmount(false);
@@ -134,7 +136,6 @@ namespace GallantTests
         public void ACastThatIsNotAllowedIsRefusedAndOtherCastsFallThrough()
         {
             var (pistol, loadout, skill) = Pistol();
-            Assert.False(Cast(skill));
             loadout.ReduceShotAmount(false);
             World.Host.InLocomotion = false;
             Assert.False(Cast(skill));

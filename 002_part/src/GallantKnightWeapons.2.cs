@@ -132,19 +132,19 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
         int ___m_nextAttackAllowed, ref bool __result)
     {
         // Returning true lets the game handle every cast that isn't this pistol's Fire/Reload
-        // skill.
+        // skill, and that skill's cast while the pistol is loaded, which fires it.
         if (__0 != Character.SpellCastType.BowReload || __1 == null) return true;
         ProjectileWeapon pistol = __instance.LeftHandWeapon as ProjectileWeapon;
         if (pistol == null || pistol.ItemID != PistolId) return true;
         PistolSkill skill = __1.GetComponent<PistolSkill>();
-        if (skill == null || skill.ItemID != FireReloadSkillId) return true;
+        if (skill == null || skill.ItemID != FireReloadSkillId || !pistol.NeedReload) return true;
         // A cast is allowed when not already casting and either in free locomotion and not
         // preparing to sleep, or aiming with an attack allowed.
         bool canUseSkill = !__instance.IsCasting &&
             ((__instance.InLocomotion && __instance.NextIsLocomotion && !__instance.PreparingToSleep) ||
             (__2 == Character.SpellCastModifier.Aim && ___m_nextAttackAllowed > 0));
         // Returning false skips the game's cast; __result tells the caller whether it worked.
-        if (!canUseSkill || !pistol.NeedReload || !pistol.CanBeLoaded())
+        if (!canUseSkill || !pistol.CanBeLoaded())
         {
             __instance.LastUsedSkill = null;
             __result = false;

@@ -247,8 +247,8 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
             return true;
         GallantPistolCycle cycle = PistolCycles.GetOrCreateValue(pistol);
         // Once six shots are counted, the original cast runs instead, which is the normal reload
-        // that resets the cycle.
-        if (cycle.RequiresFullReload)
+        // that resets the cycle; a loaded pistol also takes the original cast, which fires it.
+        if (cycle.RequiresFullReload || !pistol.NeedReload)
             return true;
 
         // The cast counts as allowed when not already casting and either moving freely (not
@@ -260,7 +260,7 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
              ___m_nextAttackAllowed > 0));
         // In these cases the cast is refused outright instead of falling through to the normal
         // reload.
-        if (!agile || !pistol.NeedReload || !pistol.CanBeLoaded()) {
+        if (!agile || !pistol.CanBeLoaded()) {
             __instance.LastUsedSkill = null;
             __result = false;
             return false;

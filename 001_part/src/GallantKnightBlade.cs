@@ -256,7 +256,7 @@ public sealed class GallantKnightBlade : BaseUnityPlugin
     private static string TargetBlacksmith(Merchant merchant)
     {
         if (!merchant) return null;
-        var id = (string)merchant.HolderUID;
+        var id = merchant.HolderUID;
         switch (merchant.gameObject.scene.name)
         {
         case "CierzoNewTerrain": return id == BlacksmithId ? "Loud-Hammer" : null;
@@ -281,7 +281,7 @@ public sealed class GallantKnightBlade : BaseUnityPlugin
         // Inside the rebuy window, an item this character sold keeps the price the game computed,
         // unless __2 is set.
         if (!__2 && __0 && EnvironmentConditions.GameTime < __instance.RebuyLimitTime &&
-            __instance.PreviousOwnerUID == (string)__0.UID) return;
+            __instance.PreviousOwnerUID == __0.UID) return;
         __result = ShopPrice;
     }
 
@@ -319,12 +319,12 @@ public sealed class GallantKnightBlade : BaseUnityPlugin
         if (!__0 || !__1 || PhotonNetwork.isNonMasterClientInRoom) return;
         var name = TargetBlacksmith(__instance);
         if (name == null) return;
-        var pouch = __instance.MerchantPouch as MerchantPouch;
+        var pouch = __instance.MerchantPouch;
         var host = CharacterManager.Instance.GetWorldHostCharacter();
         if (!pouch || !host) return;
         // The key includes the host character's UID, so each save is seeded separately for each
         // merchant.
-        var key = (string)host.UID + ":" + __instance.gameObject.scene.name + ":" + (string)__instance.HolderUID;
+        var key = host.UID + ":" + __instance.gameObject.scene.name + ":" + __instance.HolderUID;
         // A key is recorded only after stock is confirmed, so a failed seed is retried on the next
         // visit.
         if (seededInventoryKeys.Contains(key)) return;

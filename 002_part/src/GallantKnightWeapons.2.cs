@@ -326,7 +326,7 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
     private static string TargetBlacksmith(Merchant merchant)
     {
         if (merchant == null) return null;
-        string uid = (string)merchant.HolderUID;
+        string uid = merchant.HolderUID;
         // Several scenes share the same BlacksmithId, so the scene name decides who the holder is.
         // Levant also accepts a second UID.
         switch (merchant.gameObject.scene.name)
@@ -409,12 +409,12 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
         if (!__0 || __1 == null || PhotonNetwork.isNonMasterClientInRoom) return;
         string holder = TargetBlacksmith(__instance);
         if (holder == null) return;
-        MerchantPouch pouch = __instance.MerchantPouch as MerchantPouch;
+        MerchantPouch pouch = __instance.MerchantPouch;
         Character host = CharacterManager.Instance.GetWorldHostCharacter();
         if (pouch == null || host == null) return;
         // The key is host UID:scene:holder UID, and each item key appends ":id". One save can
         // therefore seed the same shop separately for each host character.
-        string saveShop = (string)host.UID + ":" + __instance.gameObject.scene.name + ":" + (string)__instance.HolderUID;
+        string saveShop = host.UID + ":" + __instance.gameObject.scene.name + ":" + __instance.HolderUID;
         bool completeSaveAlreadyReceived = seededInventoryKeys.Contains(saveShop);
         bool changed = false;
         foreach (int id in Designs.Keys)

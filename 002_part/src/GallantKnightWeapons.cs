@@ -642,7 +642,7 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
         if (!__0 || !__1 || PhotonNetwork.isNonMasterClientInRoom) return;
         string shop = TargetBlacksmith(__instance);
         if (shop == null) return;
-        var pouch = __instance.MerchantPouch as MerchantPouch;
+        var pouch = __instance.MerchantPouch;
         Character host = CharacterManager.Instance.GetWorldHostCharacter();
         if (!pouch || !host) return;
 

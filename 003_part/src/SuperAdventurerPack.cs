@@ -165,7 +165,7 @@ public sealed class SuperAdventurerPack : BaseUnityPlugin
     private static string TargetBlacksmith(Merchant merchant)
     {
         if (!merchant) return null;
-        string holderId = (string)merchant.HolderUID;
+        string holderId = merchant.HolderUID;
         // Berg and Cierzo share one holder ID, so the scene name decides which blacksmith it is.
         switch (merchant.gameObject.scene.name)
         {
@@ -188,7 +188,7 @@ public sealed class SuperAdventurerPack : BaseUnityPlugin
         // that path; every other explicit blacksmith purchase gets the fixed price.
         if (!__2 && __0 &&
             EnvironmentConditions.GameTime < __instance.RebuyLimitTime &&
-            __instance.PreviousOwnerUID == (string)__0.UID) return;
+            __instance.PreviousOwnerUID == __0.UID) return;
         __result = ShopPrice;
     }
 
@@ -227,13 +227,13 @@ public sealed class SuperAdventurerPack : BaseUnityPlugin
         if (!__0 || !__1 || PhotonNetwork.isNonMasterClientInRoom) return;
         string target = TargetBlacksmith(__instance);
         if (target == null) return;
-        MerchantPouch pouch = __instance.MerchantPouch as MerchantPouch;
+        MerchantPouch pouch = __instance.MerchantPouch;
         // The world host's UID ties the key to a save, so each save seeds each shop once. An
         // example key is "hostUID:Berg:holderUID".
         Character host = CharacterManager.Instance.GetWorldHostCharacter();
         if (!pouch || !host) return;
 
-        string key = (string)host.UID + ":" + __instance.gameObject.scene.name + ":" + (string)__instance.HolderUID;
+        string key = host.UID + ":" + __instance.gameObject.scene.name + ":" + __instance.HolderUID;
         // A shop already seeded is skipped, so a pack bought here returns only on a later restock.
         if (seededShops.Contains(key)) return;
         Item stock = EnsureStock(pouch);

@@ -392,7 +392,7 @@ public sealed class GallantKnightSet : BaseUnityPlugin
         if (Array.IndexOf(ShopItems, id) < 0 || TargetBlacksmith(__1) == null) return;
         // Keep the game's price for buying back an item the character recently sold.
         if (!__2 && __0 && EnvironmentConditions.GameTime < __instance.RebuyLimitTime
-            && __instance.PreviousOwnerUID == (string)__0.UID) return;
+            && __instance.PreviousOwnerUID == __0.UID) return;
         // This is the final price with no multiplier applied. For example, Helmet and Boots are
         // always 2500 at a matched blacksmith outside the buy-back window.
         __result = id == ShieldId ? ShieldPrice : id == ArmorId ? ArmorPrice : HelmetAndBootsPrice;
@@ -440,7 +440,7 @@ public sealed class GallantKnightSet : BaseUnityPlugin
         if (!__0 || !__1 || PhotonNetwork.isNonMasterClientInRoom) return;
         string merchantName = TargetBlacksmith(__instance);
         if (merchantName == null) return;
-        var pouch = __instance.MerchantPouch as MerchantPouch;
+        var pouch = __instance.MerchantPouch;
         var host = CharacterManager.Instance.GetWorldHostCharacter();
         if (!pouch || !host) return;
         // Key by host character, scene and merchant.

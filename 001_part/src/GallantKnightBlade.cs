@@ -122,10 +122,10 @@ public sealed class GallantKnightBlade : BaseUnityPlugin
         var id = __0.ItemID;
         if (id != BladeId) return;
 
-        var value = __result.name;
+        var cloneName = __result.name;
         // The text before the first underscore is replaced by the blade ID. With no underscore,
         // IndexOf gives -1, so the whole name is kept as the suffix.
-        var suffix = value.Substring(value.IndexOf('_') + 1);
+        var suffix = cloneName.Substring(cloneName.IndexOf('_') + 1);
         __result.name = id.ToString(CultureInfo.InvariantCulture) + "_" + suffix
             .Replace("IronSword", "GallantKnightBlade")
             .Replace("(Clone)", "");
@@ -221,9 +221,9 @@ public sealed class GallantKnightBlade : BaseUnityPlugin
         // Makes the stock sword's total base damage equal BladeDamage. Example: an Iron Sword
         // total of 25 gives a scale of 30 / 25 = 1.2, and fire then adds 10 on top.
         float physicalScale = BladeDamage / physical;
-        var fire = ironStats.BaseDamage.Clone() * physicalScale;
-        fire.Add(new DamageType(DamageType.Types.Fire, FireDamage));
-        stats.BaseDamage = fire;
+        var baseDamage = ironStats.BaseDamage.Clone() * physicalScale;
+        baseDamage.Add(new DamageType(DamageType.Types.Fire, FireDamage));
+        stats.BaseDamage = baseDamage;
 
         // Only the array is copied, and each entry is replaced with a new AttackData rather than
         // edited. The Iron Sword's own attack data is never written.

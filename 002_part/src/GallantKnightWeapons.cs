@@ -184,11 +184,11 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
         // postfix can compare before and after.
         harmony.Patch(AccessTools.Method(typeof(WeaponLoadout), "ReduceShotAmount", new[] {
             typeof(bool)
-        }), prefix: new HarmonyMethod(typeof(GallantKnightWeapons), "BeforePistolLoad"),
+        }), prefix: new HarmonyMethod(typeof(GallantKnightWeapons), "RecordRemainingShots"),
            postfix: new HarmonyMethod(typeof(GallantKnightWeapons), "CountPistolShot"));
         harmony.Patch(AccessTools.DeclaredMethod(typeof(WeaponLoadoutItem), "Load", new[] {
             typeof(bool)
-        }), prefix: new HarmonyMethod(typeof(GallantKnightWeapons), "BeforePistolLoad"),
+        }), prefix: new HarmonyMethod(typeof(GallantKnightWeapons), "RecordRemainingShots"),
            postfix: new HarmonyMethod(typeof(GallantKnightWeapons), "AfterPistolLoad"));
         harmony.Patch(cloneVisuals, postfix: new HarmonyMethod(
             typeof(GallantKnightWeapons), "RecolorClone"));
@@ -253,14 +253,14 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
 
         // The cast counts as allowed when not already casting and either moving freely (not
         // preparing to sleep) or immobilized with a positive next-attack value.
-        bool agile = !__instance.IsCasting && (
+        bool castAllowed = !__instance.IsCasting && (
             (__instance.InLocomotion && __instance.NextIsLocomotion &&
              !__instance.PreparingToSleep) ||
             (__2 == Character.SpellCastModifier.Immobilized &&
              ___m_nextAttackAllowed > 0));
         // In these cases the cast is refused outright instead of falling through to the normal
         // reload.
-        if (!agile || !pistol.CanBeLoaded()) {
+        if (!castAllowed || !pistol.CanBeLoaded()) {
             __instance.LastUsedSkill = null;
             __result = false;
             return false;
@@ -303,7 +303,7 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
             log.LogInfo("Gallant pistol: six shots fired; normal reload required before next shot.");
     }
 
-    private static void BeforePistolLoad(
+    private static void RecordRemainingShots(
         WeaponLoadout __instance, ProjectileWeapon ___m_projectileWeapon, out int __state)
     {
         // -1 marks a non-pistol call so both postfixes return early.
@@ -652,13 +652,13 @@ public sealed class GallantKnightWeapons : BaseUnityPlugin
             + ":" + __instance.HolderUID;
         // If the bare shop key is already recorded, the axe and greatsword are not seeded at this
         // shop.
-        bool addInitialSword = seededInventoryKeys.Contains(shopKey);
+        bool swordsAlreadySeeded = seededInventoryKeys.Contains(shopKey);
         bool changed = false;
         foreach (int id in Designs.Keys) {
             string itemKey = shopKey + ":" + id.ToString(CultureInfo.InvariantCulture);
             if (seededInventoryKeys.Contains(itemKey))
                 continue;
-            if (addInitialSword && (id == AxeId || id == GreatswordId))
+            if (swordsAlreadySeeded && (id == AxeId || id == GreatswordId))
                 continue;
             // Failures are not recorded, so the next shopping visit tries that design again.
             Item item = EnsureStock(pouch, id);

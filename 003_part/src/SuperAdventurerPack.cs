@@ -70,21 +70,21 @@ public sealed class SuperAdventurerPack : BaseUnityPlugin
 
     private static Texture2D LoadPlaid()
     {
-        Texture2D value = new Texture2D(2, 2, TextureFormat.RGBA32, true)
+        Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, true)
         {
             name = "SuperAdventurerAlbedo",
             anisoLevel = 4
         };
         // The embedded resource name must equal the texture name. A missing resource leaves source
         // null and LoadPlaid throws.
-        using (Stream source = typeof(SuperAdventurerPack).Assembly.GetManifestResourceStream(value.name))
+        using (Stream source = typeof(SuperAdventurerPack).Assembly.GetManifestResourceStream(texture.name))
         using (MemoryStream bytes = new MemoryStream())
         {
             source.CopyTo(bytes);
-            if (!value.LoadImage(bytes.ToArray(), true))
+            if (!texture.LoadImage(bytes.ToArray(), true))
                 throw new InvalidDataException("Could not decode the Super Adventurer Pack plaid texture.");
         }
-        return value;
+        return texture;
     }
 
     // CustomItemVisuals clones one prefab for every matching source. Only the clone made from an

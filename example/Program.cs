@@ -18,7 +18,7 @@ namespace GallantExample
             if (Directory.Exists(config)) Directory.Delete(config, true);
             world = new World();
 
-            Job("1, 8, 13, 16 Load: each plug-in's Awake");
+            Heading("Load: each plug-in's Awake");
             World.Start<GallantKnightBlade>(config);
             World.Start<GallantKnightWeapons>(config);
             World.Start<SuperAdventurerPack>(config);
@@ -41,7 +41,7 @@ namespace GallantExample
             foreach (var file in Directory.GetFiles(config).OrderBy(f => f))
                 Console.WriteLine(Path.GetFileName(file) + ": " + Setting(file));
 
-            Job("2, 9, 14, 17, 18 Recolour, 4, 10, 13, 19 damage and stats: the item framework loads the items");
+            Heading("Recolour, damage and stats: the item framework loads the items");
             world.AddGameItems();
             foreach (var id in new[] { -847390, -847395, -847396, -847397, -847398, -847399, -847400, -847380, -847391, -847392, -847393, -847394 })
                 Console.WriteLine(id + " visual " + world.Items[id].VisualPrefab.name + ": " + Materials(world.Items[id].VisualPrefab.gameObject));
@@ -49,7 +49,7 @@ namespace GallantExample
             var other = SideLoader.CustomItemVisuals.CloneAndSetVisuals(World.Spawn<Item>(2000010), world.Items[2000010].VisualPrefab.gameObject);
             Console.WriteLine("Rejected: another item's clone stays " + other.name + ": " + Materials(other));
 
-            Job("3, 9, 14, 17 Equip check: VisualSlot.PositionVisuals, twice");
+            Heading("Equip check: VisualSlot.PositionVisuals, twice");
             foreach (var id in new[] { -847390, -847396, -847380, -847391, -847394 })
             {
                 var slot = new GameObject("Slot").AddComponent<VisualSlot>();
@@ -61,7 +61,7 @@ namespace GallantExample
                     "; same material after the second check: " + (first == slot.CurrentVisual.GetComponentsInChildren<Renderer>(true)[0].sharedMaterials[0]));
             }
 
-            Job("18 Strapless armor");
+            Heading("Strapless armor");
             var armorSkin = world.Items[-847391].VisualPrefab.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0];
             var donorSkin = world.Items[3100080].VisualPrefab.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0];
             Console.WriteLine("Armor mesh " + armorSkin.sharedMesh.name + ": " + armorSkin.sharedMesh.GetIndexCount(0) / 3 +
@@ -72,7 +72,7 @@ namespace GallantExample
             Console.WriteLine("Rejected: a donor that does not match keeps " +
                 rejected.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].sharedMesh.name + ", " + wornSkin.sharedMesh.GetIndexCount(0) / 3 + " triangles");
 
-            Job("4, 10, 19 Damage and stats");
+            Heading("Damage and stats");
             foreach (var id in new[] { -847390, -847395, -847396, -847397, -847398, -847399, -847400, 2000010 })
             {
                 var stats = world.Items[id].GetComponent<WeaponStats>();
@@ -89,7 +89,7 @@ namespace GallantExample
                 " (donor 2300070: " + Traverse.Create(world.Items[2300070].GetComponent<EquipmentStats>()).Field("m_impactResistance").GetValue() + ")");
             Console.WriteLine("-847380 capacity " + ((Bag)world.Items[-847380]).BagCapacity);
 
-            Job("5, 11, 15, 20 Price: Item.GetBuyValue");
+            Heading("Price: Item.GetBuyValue");
             var cierzo = world.Merchant("CierzoNewTerrain", World.BlacksmithId);
             var sirocco = world.Merchant("NewSirocco", "sirocco-smith-2", "BlacksmithMerchant_Dialog");
             var harmattan = world.Merchant("Harmattan", World.HowardBrockId);
@@ -104,7 +104,7 @@ namespace GallantExample
             Console.WriteLine("Rejected: blade sold back inside the rebuy window costs " + sold.GetBuyValue(world.Host, cierzo, false) +
                 "; with the rebuy ignored " + sold.GetBuyValue(world.Host, cierzo, true));
 
-            Job("6, 11, 15, 20 Restock: MerchantPouch.RefreshInventory");
+            Heading("Restock: MerchantPouch.RefreshInventory");
             var berg = world.Merchant("Berg", World.BlacksmithId);
             var table = new GameObject("Table").AddComponent<Dropable>();
             table.ItemIDs.Add(-847390);
@@ -119,7 +119,7 @@ namespace GallantExample
             Console.WriteLine("Rejected: refresh as a non-master client: " + Stock(berg, shopIds));
             PhotonNetwork.isNonMasterClientInRoom = false;
 
-            Job("7, 11, 15, 20 Seeding: Merchant.OnReceiveConfirmStartShopping");
+            Heading("Seeding: Merchant.OnReceiveConfirmStartShopping");
             var levant = world.Merchant("Levant", "EYhBqM653UGhDd5kcdMFXg");
             levant.OnReceiveConfirmStartShopping(true, world.Host);
             Console.WriteLine("Levant first visit: " + Stock(levant, shopIds));
@@ -131,7 +131,7 @@ namespace GallantExample
             foreach (var file in Directory.GetFiles(config).OrderBy(f => f))
                 Console.WriteLine(Path.GetFileName(file) + ": " + Setting(file));
 
-            Job("12 Pistol: Character.CastSpell of Fire/Reload");
+            Heading("Pistol: Character.CastSpell of Fire/Reload");
             var pistol = World.Spawn<ProjectileWeapon>(-847400);
             var loadout = pistol.GetComponent<WeaponLoadoutItem>();
             var skill = new GameObject("FireReload").AddComponent<PistolSkill>();
@@ -159,7 +159,7 @@ namespace GallantExample
         private static bool Cast(PistolSkill skill) => world.Host.CastSpell(Character.SpellCastType.GenericSkill,
             skill.gameObject, Character.SpellCastModifier.None, 0, 1f);
 
-        private static void Job(string title) => Console.WriteLine("\n== Job " + title);
+        private static void Heading(string title) => Console.WriteLine("\n== " + title);
 
         private static string Setting(string file) =>
             File.ReadAllLines(file).FirstOrDefault(line => line.StartsWith("SeededStock")) ?? "";

@@ -13,7 +13,7 @@ namespace GallantTests
         private const string Guid = "local.modder.gallantknightblade";
 
         [Fact]
-        public void Job1_AwakeBindsTheSettingLoadsTexturesAndPatchesSixMethods()
+        public void AwakeBindsTheSettingLoadsTexturesAndPatchesSixMethods()
         {
             Start<GallantKnightBlade>();
             Assert.Equal("", Setting(Guid));
@@ -25,7 +25,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job2_TheBladeCloneIsRenamedAndGetsAPrivateMaterial()
+        public void TheBladeCloneIsRenamedAndGetsAPrivateMaterial()
         {
             Start<GallantKnightBlade>();
             var blade = World.AddItem(Blade, 2000010, "Gallant Knight Blade", new SL_MeleeWeapon());
@@ -40,7 +40,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job3_TheEquipCheckReappliesTheMaterialWithoutCopyingItAgain()
+        public void TheEquipCheckReappliesTheMaterialWithoutCopyingItAgain()
         {
             Start<GallantKnightBlade>();
             World.AddItem(Blade, 2000010, "Gallant Knight Blade", new SL_MeleeWeapon());
@@ -58,7 +58,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job4_TheBladeGetsScaledIronSwordDamageAndTheIronSwordStays()
+        public void TheBladeGetsScaledIronSwordDamageAndTheIronSwordStays()
         {
             Start<GallantKnightBlade>();
             var blade = (Weapon)World.AddItem(Blade, 2000010, "Gallant Knight Blade", new SL_MeleeWeapon());
@@ -72,7 +72,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job5_TheBladeCosts10000AtATargetBlacksmithOnly()
+        public void TheBladeCosts10000AtATargetBlacksmithOnly()
         {
             Start<GallantKnightBlade>();
             World.AddItem(Blade, 2000010, "Gallant Knight Blade", new SL_MeleeWeapon());
@@ -82,7 +82,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job6_ARefreshLeavesOneBladeInStock()
+        public void ARefreshLeavesOneBladeInStock()
         {
             Start<GallantKnightBlade>();
             World.AddItem(Blade, 2000010, "Gallant Knight Blade", new SL_MeleeWeapon());
@@ -97,7 +97,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job7_TheFirstVisitSeedsOnceAndTheRecordOutlivesARestart()
+        public void TheFirstVisitSeedsOnceAndTheRecordOutlivesARestart()
         {
             Start<GallantKnightBlade>();
             World.AddItem(Blade, 2000010, "Gallant Knight Blade", new SL_MeleeWeapon());

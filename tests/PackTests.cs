@@ -17,14 +17,14 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job13_AwakePatchesAndTheBagTemplateLogsItsCapacity()
+        public void AwakePatchesAndTheBagTemplateLogsItsCapacity()
         {
             Assert.Equal(6, PatchedBy(Guid).Length);
             Assert.Contains("Super Adventurer Pack capacity: 95; restrict dodge: False.", Log);
         }
 
         [Fact]
-        public void Job14_TheClonedBagIsPlaidAndTheDonorBagStays()
+        public void TheClonedBagIsPlaidAndTheDonorBagStays()
         {
             var material = Materials(World.Items[Pack].VisualPrefab).Single();
             Assert.Equal(("mat_itm_SuperAdventurerPack", "SuperAdventurerAlbedo"), (material.name, MainTexture(material)));
@@ -37,7 +37,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job15_PriceRestockAndSeedingAtItsThreeBlacksmiths()
+        public void PriceRestockAndSeedingAtItsThreeBlacksmiths()
         {
             var cierzo = World.Merchant("CierzoNewTerrain", World.BlacksmithId);
             Assert.Equal(5000, Price(Pack, cierzo));

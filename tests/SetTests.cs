@@ -18,7 +18,7 @@ namespace GallantTests
             item.VisualPrefab.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].sharedMesh;
 
         [Fact]
-        public void Job16_AwakeLoadsThreeFinishesWithTheHelmetSharingTheArmorNormalMap()
+        public void AwakeLoadsThreeFinishesWithTheHelmetSharingTheArmorNormalMap()
         {
             var finish = Traverse.Create(typeof(GallantKnightSet));
             var armor = finish.Field("armorFinish");
@@ -28,7 +28,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job17_EachPieceIsRecolouredAndTheShieldOnlyOnItsSpikedOvalMesh()
+        public void EachPieceIsRecolouredAndTheShieldOnlyOnItsSpikedOvalMesh()
         {
             World.AddGameItems();
             string Textures(int id) => string.Join(",", Materials(World.Items[id].VisualPrefab).Select(MainTexture));
@@ -43,7 +43,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job18_TheArmorGetsAStraplessCopyOfTheDonorMeshBuiltOnce()
+        public void TheArmorGetsAStraplessCopyOfTheDonorMeshBuiltOnce()
         {
             World.AddGameItems();
             var mesh = ArmorMesh(World.Items[Armor]);
@@ -71,7 +71,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job19_ProtectionComesFromTheDonorsAndTheShieldGetsImpactResistance()
+        public void ProtectionComesFromTheDonorsAndTheShieldGetsImpactResistance()
         {
             World.AddGameItems();
             float Protection(int id) => Traverse.Create(World.Items[id].GetComponent<EquipmentStats>())
@@ -84,7 +84,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job20_PricesRestockAndSeedingForTheFourPieces()
+        public void PricesRestockAndSeedingForTheFourPieces()
         {
             World.AddGameItems();
             var sirocco = World.Merchant("NewSirocco", "QyJwLKySB0epxpEG3EBICQ");

@@ -20,7 +20,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job8_AwakeRegistersSixDesignsWith21TexturesAndAllPatches()
+        public void AwakeRegistersSixDesignsWith21TexturesAndAllPatches()
         {
             var designs = (IDictionary)AccessTools.Field(typeof(GallantKnightWeapons), "Designs").GetValue(null);
             Assert.Equal(Designs.OrderBy(id => id), designs.Keys.Cast<int>().OrderBy(id => id));
@@ -31,7 +31,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job9_EachDesignIsRecolouredAndPassesItsEquipCheck()
+        public void EachDesignIsRecolouredAndPassesItsEquipCheck()
         {
             foreach (var id in Designs)
             {
@@ -50,7 +50,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job10_EachDesignIsRescaledFromItsBaseItem()
+        public void EachDesignIsRescaledFromItsBaseItem()
         {
             var expected = new[] { (42f, 10f), (50f, 12f), (43f, 9f), (44f, 8f), (49f, 9f), (68f, 16f) };
             for (int i = 0; i < Designs.Length; i++)
@@ -66,7 +66,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job11_PricesRestockAndSeedingCoverAllSixDesigns()
+        public void PricesRestockAndSeedingCoverAllSixDesigns()
         {
             var berg = World.Merchant("Berg", World.BlacksmithId);
             Assert.Equal(new[] { 5000, 5000, 5000, 5000, 5000, 5500 }, Designs.Select(id => Price(id, berg)));
@@ -98,7 +98,7 @@ namespace GallantTests
         }
 
         [Fact]
-        public void Job12_ThePistolReloadsInstantlyUntilSixShotsThenNeedsANormalLoad()
+        public void ThePistolReloadsInstantlyUntilSixShotsThenNeedsANormalLoad()
         {
             var (pistol, loadout, skill) = Pistol();
             Assert.True(Cast(skill));
